@@ -65,7 +65,7 @@ namespace TeleportRay
             while (!condition())
             {
                 Assert.True(clock.Elapsed.TotalSeconds < 10, "timed out");
-                Engine.RunFrame(1f / 60f);
+                Engine.RunFrame(0f);
                 Thread.Sleep(1);
             }
         }
