@@ -209,7 +209,7 @@ namespace UnityEngine
 
     public class BoxCollider : Component
     {
-        public Vector3 center, size = new Vector3(1f, 1f, 1f);
+        public Vector3 size = new Vector3(1f, 1f, 1f);
     }
 
     public struct RaycastHit
@@ -229,7 +229,7 @@ namespace UnityEngine
             bool any = false;
             foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
             {
-                Vector3 low = box.transform.position + box.center - box.size * 0.5f, high = low + box.size, normal = default;
+                Vector3 low = box.transform.position - box.size * 0.5f, high = low + box.size, normal = default;
                 float near = 0f, far = hit.distance;
                 for (int i = 0; i < 3 && near <= far; i++)
                 {
@@ -377,7 +377,6 @@ namespace UnityEngine.SceneManagement
 {
     public struct Scene
     {
-        public string name { get; set; }
     }
 
     public enum LoadSceneMode
@@ -392,7 +391,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string name)
         {
             foreach (GameObject g in GameObject.all.ToArray().Where(g => g.transform.parentTransform == null && !g.persistent)) Object.Destroy(g);
-            sceneLoaded?.Invoke(new Scene { name = name }, LoadSceneMode.Single);
+            sceneLoaded?.Invoke(new Scene(), LoadSceneMode.Single);
         }
     }
 }
