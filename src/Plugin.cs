@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using GameNetcodeStuff;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -132,14 +131,6 @@ namespace TeleportRay
 
     public class TeleportRayRunner : MonoBehaviour
     {
-        private void Awake()
-        {
-        }
-
-        private void Start()
-        {
-        }
-
         private void Update()
         {
             // Runs first and regardless of the enabled setting, so Allowed is current before the
