@@ -26,9 +26,7 @@ namespace TeleportRay
         private static uint nextId;
         private static uint pendingId;
         private static Vector3 pendingPosition;
-        private static bool pendingInside,
-            pendingElevator,
-            pendingShip;
+        private static bool pendingInside, pendingElevator, pendingShip;
         private static float pendingUntil;
         private static bool pending;
         private static bool lastHostSetting;
@@ -135,32 +133,19 @@ namespace TeleportRay
 
         private static void SendPermissionQuery()
         {
-            if (registered == null ||
-                !registered.IsListening ||
-                registered.IsServer) return;
+            if (registered == null || !registered.IsListening || registered.IsServer) return;
 
-            using FastBufferWriter writer =
-                new FastBufferWriter(1,
-                    Allocator.Temp);
+            using FastBufferWriter writer = new FastBufferWriter(1, Allocator.Temp);
 
             // The payload byte is ignored by the host. Any message on this name from a client
             // counts as a query.
             byte request = 0;
 
-            writer.WriteValueSafe(
-                ref request);
+            writer.WriteValueSafe(ref request);
 
             // Query and answer share one message name. The host replies to queries, and clients
             // treat the byte as the permission state.
-            registered
-                .CustomMessagingManager
-                .SendNamedMessage(
-                    PermissionMessage,
-                    NetworkManager
-                        .ServerClientId,
-                    writer,
-                    NetworkDelivery
-                        .ReliableSequenced);
+            registered.CustomMessagingManager.SendNamedMessage(PermissionMessage, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
         }
 
         private static void SendPermission(ulong recipient, bool state)
@@ -262,8 +247,7 @@ namespace TeleportRay
                 PlayerControllerB[] players = StartOfRound.Instance?.allPlayerScripts;
                 PlayerControllerB senderPlayer = null;
                 if (players != null)
-                    foreach (PlayerControllerB player
-                        in players)
+                    foreach (PlayerControllerB player in players)
                         if (player != null && player.actualClientId == sender)
                         {
                             senderPlayer = player;
@@ -272,8 +256,7 @@ namespace TeleportRay
 
                 // The sender must also be alive and within 1005 units of the target.
                 ok = senderPlayer != null && !senderPlayer.isPlayerDead &&
-                     Vector3.Distance(senderPlayer.transform.position, target) <=
-                     1005f;
+                     Vector3.Distance(senderPlayer.transform.position, target) <= 1005f;
             }
 
             using FastBufferWriter writer = new FastBufferWriter(16, Allocator.Temp);
