@@ -254,11 +254,15 @@ namespace TeleportRay
             // could not be dragged.
             if (canvas.GetComponent<GraphicRaycaster>() == null) canvas.gameObject.AddComponent<GraphicRaycaster>();
 
-            counterObject = new GameObject("TeleportRay_MarkerStatus", typeof(RectTransform)); counterObject.transform.SetParent(hud.transform, false);
+            counterObject = new GameObject("TeleportRay_MarkerStatus", typeof(RectTransform));
+            counterObject.transform.SetParent(hud.transform, false);
 
             // Center anchors and pivot make anchoredPosition a plain offset from the parent's
             // center, which is what PositionX and PositionY store.
-            RectTransform rt = counterObject.GetComponent<RectTransform>(); rt.anchorMin = new Vector2(0.5f, 0.5f); rt.anchorMax = new Vector2(0.5f, 0.5f); rt.pivot = new Vector2(0.5f, 0.5f);
+            RectTransform rt = counterObject.GetComponent<RectTransform>();
+            rt.anchorMin = new Vector2(0.5f, 0.5f);
+            rt.anchorMax = new Vector2(0.5f, 0.5f);
+            rt.pivot = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = new Vector2(170f, 40f);
 
             textObject = counterObject.AddComponent<TextMeshProUGUI>();
