@@ -49,12 +49,12 @@ namespace TeleportRay
             Toggle(false);
         }
 
-        public void ToggleMarkerTeleport(bool b)
+        public void ToggleMarkerTeleport(bool isMarkerB)
         {
             PlayerControllerB player = StartOfRound.Instance?.localPlayerController;
             if (player == null) return;
 
-            Marker? marker = b ? markerB : markerA;
+            Marker? marker = isMarkerB ? markerB : markerA;
             if (marker.HasValue)
             {
                 // Returns with the flags the marker was placed with, not the player's current ones.
@@ -63,7 +63,7 @@ namespace TeleportRay
             }
 
             Marker placed = new Marker { Position = player.transform.position, Inside = player.isInsideFactory, Elevator = player.isInElevator, Ship = player.isInHangarShipRoom };
-            if (b) markerB = placed;
+            if (isMarkerB) markerB = placed;
             else markerA = placed;
         }
 
