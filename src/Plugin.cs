@@ -159,10 +159,16 @@ namespace TeleportRay
                 {
                     Plugin.Controller?.ToggleCurveTeleport();
                 }
-                if (WasPressed(keyboard, Plugin.StraightTeleportKey)) Plugin.Controller?.ToggleStraightTeleport();
+                if (WasPressed(keyboard, Plugin.StraightTeleportKey))
+                {
+                    Plugin.Controller?.ToggleStraightTeleport();
+                }
                 // B is checked before A, so if both are pressed in the same frame, B is toggled
                 // first.
-                if (WasPressed(keyboard, Plugin.MarkerTeleportBKey)) Plugin.Controller?.ToggleMarkerTeleport(true);
+                if (WasPressed(keyboard, Plugin.MarkerTeleportBKey))
+                {
+                    Plugin.Controller?.ToggleMarkerTeleport(true);
+                }
                 if (WasPressed(keyboard, Plugin.MarkerTeleportKey))
                 {
                     Plugin.Controller?.ToggleMarkerTeleport(false);
